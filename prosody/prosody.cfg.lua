@@ -9,14 +9,11 @@ log = { warn = "*console" }
 interfaces = { "127.0.0.1" }
 c2s_ports = { tonumber(ENV_PROSODY_PORT) or 5222 }
 s2s_ports = {}
-modules_enabled = { "saslauth", "roster" }
+modules_enabled = { "saslauth", "roster", ENV_PROSODY_CERT and "tls" or nil }
 modules_disabled = { "s2s", "offline" }
 authentication = "internal_plain"
 c2s_require_encryption = false
 allow_unencrypted_plain_auth = true
-if ENV_PROSODY_CERT then
-	table.insert(modules_enabled, "tls")
-	ssl = { certificate = ENV_PROSODY_CERT, key = ENV_PROSODY_KEY }
-end
+ssl = { certificate = ENV_PROSODY_CERT, key = ENV_PROSODY_KEY }
 
 VirtualHost "localhost"
