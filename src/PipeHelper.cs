@@ -144,11 +144,17 @@ namespace XMPPHelper
             try
             {
                 // The first int is the total size, which is the data size plus 4. It is read and
-                // then ignored.
-                InputPipe.Read(SizeBytes, 0, 4);
+                // then ignored. A header cut short means the peer has closed its end.
+                if (!ReadAll(SizeBytes))
+                {
+                    return null;
+                }
                 iSize = BitConverter.ToInt32(SizeBytes, 0);
 
-                InputPipe.Read(SizeBytes, 0, 4);
+                if (!ReadAll(SizeBytes))
+                {
+                    return null;
+                }
                 iSize = BitConverter.ToInt32(SizeBytes, 0);
                 // A negative length ends the read. A zero length gives an empty string.
                 if (iSize < 0)
@@ -190,6 +196,20 @@ namespace XMPPHelper
 
 
             return sResult;
+        }
+
+        /// <summary>
+        /// Fills the buffer from the input pipe; false when the peer closes its end first.
+        /// </summary>
+        bool ReadAll(byte[] Bytes)
+        {
+            int iGot = 0;
+            int iRead = 0;
+            while ((iGot < Bytes.Length) && ((iRead = InputPipe.Read(Bytes, iGot, Bytes.Length - iGot)) > 0))
+            {
+                iGot += iRead;
+            }
+            return iGot == Bytes.Length;
         }
 
         /// <summary>

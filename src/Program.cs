@@ -274,12 +274,16 @@ namespace XMPPHelper
 
             if (PipeMode)
             {
-                // Add to the message list so the MessageListThread can send it
-                lock (MessagesList)
+                // A message without a body (a typing notification, a bounce) has nothing for CL.
+                if (msg.Body != null)
                 {
-                    // Line breaks are turned into CR so the LF that separates From and Body stays
-                    // the only LF in the record.
-                    MessagesList.Add(translateSend(msg.From) + "\n" + translateSend(msg.Body));
+                    // Add to the message list so the MessageListThread can send it
+                    lock (MessagesList)
+                    {
+                        // Line breaks are turned into CR so the LF that separates From and Body stays
+                        // the only LF in the record.
+                        MessagesList.Add(translateSend(msg.From) + "\n" + translateSend(msg.Body));
+                    }
                 }
             }
             else
@@ -352,8 +356,8 @@ namespace XMPPHelper
         /// </summary>
         protected void RunPipeLoop()
         {
-            // Runs on the main thread and handles one LF-separated request at a time until QUIT or
-            // an exception.
+            // Runs on the main thread and handles one LF-separated request at a time until QUIT,
+            // CL closing its pipe, or an exception.
             PipeHelper = new PipeHelper();
             bool bContinue = true;
             string sData = null;
@@ -411,13 +415,6 @@ namespace XMPPHelper
                             {
                                 Log.log("Quitting");
                                 bContinue = false;
-
-                                // Stop any threads that might be running first
-                                Stopping = true;
-                                pipeMsgThread.Join();
-
-                                // Close any clients
-                                CloseClients();
                             }
                             // Start a new clients based on the number we are told to start
                             else if (sCommand.Equals("START", StringComparison.CurrentCultureIgnoreCase))
@@ -425,7 +422,7 @@ namespace XMPPHelper
                                 client = new Program();
                                 // START field order: id, user, password, server, host, port,
                                 // resource. Too few fields throws, and the outer catch ends the
-                                // loop.
+                                // session.
                                 sId = translateReceive(sDataArray[nIndex++]);
                                 
                                 client.PipeMode = true;
@@ -445,7 +442,10 @@ namespace XMPPHelper
                                 
                                 // Store the client information in the map so we know it must process every command
                                 // Key is device id, value is Client object.
-                                ClientMap.Add(sId, client);
+                                lock (ClientMap)
+                                {
+                                    ClientMap.Add(sId, client);
+                                }
 
                                 Log.log("Starting new client for user: " + client.User + " (ID=" + sId + ") (Resource=" + client.Resource + ")");
                             }
@@ -458,7 +458,10 @@ namespace XMPPHelper
                                 {
                                     Log.log("Stopping client: " + client.User);
                                     client.Disconnect();
-                                    ClientMap.Remove(sId);
+                                    lock (ClientMap)
+                                    {
+                                        ClientMap.Remove(sId);
+                                    }
                                 }
                                 else
                                 {
@@ -507,6 +510,11 @@ namespace XMPPHelper
                             }
                         }
                     }
+                    else
+                    {
+                        // CL has closed its end of the pipe (or it failed): the session ends as on QUIT
+                        bContinue = false;
+                    }
 
                     // Sleep a bit
                     Thread.Sleep(100);
@@ -517,6 +525,13 @@ namespace XMPPHelper
                 Console.WriteLine("RunPipeLoop() exception: " + ex.ToString());
                 Log.log("RunPipeLoop()", ex);
             }
+
+            // However the loop ended, stop any threads that might be running first
+            Stopping = true;
+            pipeMsgThread.Join();
+
+            // Close any clients
+            CloseClients();
 
             // Shutdown the pipe
             PipeHelper.Close();
@@ -549,36 +564,38 @@ namespace XMPPHelper
                     // Per pass clear some things
                     bMessages = false;
 
-                    // Loop over all the clients
-                    iCountKeys = ClientMap.Keys.Count;
-                    // The count is taken once per pass, and keys are read by position while the
-                    // main thread may add or remove entries.
-                    for (iIndex = 0; iIndex < iCountKeys; iIndex++)
+                    // Loop over all the clients. The map is locked for the pass, so START and STOP
+                    // wait until it is done.
+                    lock (ClientMap)
                     {
-                        sId = ClientMap.Keys.ElementAt(iIndex);
-                        client = ClientMap[sId];
-                        string MessageString;
-
-                        lock (client.MessagesList)
+                        iCountKeys = ClientMap.Keys.Count;
+                        for (iIndex = 0; iIndex < iCountKeys; iIndex++)
                         {
-                            iCountMessages = client.MessagesList.Count;
-                            for (iMessageIndex = 0; iMessageIndex < iCountMessages; iMessageIndex++)
-                            {
-                                // RECEIVE<LF><ID><LF><FROM|BODY>
-                                MessageString = translateSend("RECEIVE") + "\n" + translateSend(sId) + "\n" + client.MessagesList[iMessageIndex];
-                                Log.log("Received message: " + MessageString.Replace("\n", "<LF>"));
-                                PipeHelper.WriteString(MessageString);
-                            }
+                            sId = ClientMap.Keys.ElementAt(iIndex);
+                            client = ClientMap[sId];
+                            string MessageString;
 
-                            // Indicate we found at least 1 message
-                            if (iCountMessages > 0)
+                            lock (client.MessagesList)
                             {
-                                bMessages = true;
-                            }
+                                iCountMessages = client.MessagesList.Count;
+                                for (iMessageIndex = 0; iMessageIndex < iCountMessages; iMessageIndex++)
+                                {
+                                    // RECEIVE<LF><ID><LF><FROM|BODY>
+                                    MessageString = translateSend("RECEIVE") + "\n" + translateSend(sId) + "\n" + client.MessagesList[iMessageIndex];
+                                    Log.log("Received message: " + MessageString.Replace("\n", "<LF>"));
+                                    PipeHelper.WriteString(MessageString);
+                                }
 
-                            // The list is cleared while still locked, so a message added during
-                            // forwarding is neither lost nor sent twice.
-                            client.MessagesList.Clear();
+                                // Indicate we found at least 1 message
+                                if (iCountMessages > 0)
+                                {
+                                    bMessages = true;
+                                }
+
+                                // The list is cleared while still locked, so a message added during
+                                // forwarding is neither lost nor sent twice.
+                                client.MessagesList.Clear();
+                            }
                         }
                     }
 

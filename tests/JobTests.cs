@@ -297,6 +297,9 @@ namespace XMPPHelper.Tests
                     // A line break in the body reaches CL as CR, LF being the field separator.
                     cl.Send("SEND\n2\nalice@localhost\nfirst\rline");
                     Assert.Equal("RECEIVE\n1\nbob@localhost/work\nfirst\rline", cl.Read());
+                    // prosody's bounce from an unknown address has no body: nothing goes to CL.
+                    cl.Send("SEND\n2\nnobody@localhost\nbounced");
+                    Assert.True(helper.WaitFor("OnMessage() nobody@localhost"), helper.Output);
                     cl.Send("SEND\n2\nalice@localhost\nsecond");
                     Assert.Equal("RECEIVE\n1\nbob@localhost/work\nsecond", cl.Read());
                     Assert.True(helper.WaitFor("Sending message to CL window", 2), helper.Output);
@@ -309,11 +312,32 @@ namespace XMPPHelper.Tests
                     cl.Send("QUIT");
                     Assert.True(helper.Exited(), helper.Output);
                     Assert.Contains("BriveNo EXIT", helper.Output);
+                    Assert.DoesNotContain("OnError()", helper.Output);
                 }
             }
             finally
             {
                 File.Delete(window);
+            }
+        }
+
+        [Fact]
+        public void PipeSessionEndsWhenCLClosesItsPipesOrSendsAMalformedStart()
+        {
+            using (BriveNo helper = new BriveNo(server.Folder, "-PipeMode"))
+            {
+                using (PipeCL cl = new PipeCL())
+                {
+                    cl.Send("START\n1\nalice\nalicepw\nlocalhost\n127.0.0.1\n" + server.Port + "\nhome");
+                    Assert.True(helper.WaitFor("OnAuthenticate()", 2), helper.Output);
+                }
+                Assert.True(helper.Exited(), helper.Output);
+            }
+            using (BriveNo helper = new BriveNo(server.Folder, "-PipeMode"))
+            using (PipeCL cl = new PipeCL())
+            {
+                cl.Send("START\n1\nalice");
+                Assert.True(helper.Exited(), helper.Output);
             }
         }
 

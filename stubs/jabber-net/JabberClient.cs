@@ -38,14 +38,15 @@ namespace jabber.protocol
 namespace jabber.protocol.client
 {
     /// <summary>
-    /// A message stanza: the sender's JID as the server stamped it, and the body text.
+    /// A message stanza: the sender's JID as the server stamped it, and the body text (null when it
+    /// has none, as in a typing notification or a bounce).
     /// </summary>
     public class Message
     {
         public Message(XmlElement stanza)
         {
             From = stanza.GetAttribute("from");
-            Body = stanza["body"].InnerText;
+            Body = stanza["body"]?.InnerText;
         }
 
         public string From { get; private set; }
@@ -311,7 +312,7 @@ namespace jabber.client
                     }
                     break;
                 case "message":
-                    if (stanza["body"] != null && OnMessage != null)
+                    if (OnMessage != null)
                     {
                         OnMessage(this, new jabber.protocol.client.Message(stanza));
                     }
