@@ -124,8 +124,8 @@ namespace XMPPHelper
                 client.Connect();
                 Console.Out.WriteLine("Connected");
 
-                bool stop = true;
-                while (stop)
+                bool running = true;
+                while (running)
                 {
                     System.Threading.Thread.Sleep(1000);
                 }
