@@ -44,7 +44,7 @@ namespace XMPPHelper
                 lock (syncLock)
                 {
                     // Get current time
-                    DateTime current = System.DateTime.Now;
+                    DateTime current = DateTime.Now;
 
                     // The file is reopened in append mode for every line, so a LOG command that
                     // changes FilePath takes effect on the next line.

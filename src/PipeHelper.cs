@@ -187,7 +187,7 @@ namespace XMPPHelper
                 // Text is UTF-16LE, 2 bytes per char. Example: "QUIT" is 8 data bytes.
                 sResult = Encoding.Unicode.GetString(Buffer, 0, Buffer.Length);
             }
-            catch (System.IO.IOException ex)
+            catch (IOException ex)
             {
                 Console.WriteLine("ReadString() exception: " + ex.ToString());
                 Log.log("ReadString()", ex);
@@ -244,7 +244,7 @@ namespace XMPPHelper
 
                 bResult = true;
             }
-            catch (System.IO.IOException ex)
+            catch (IOException ex)
             {
                 Console.WriteLine("WriteString() exception: " + ex.ToString());
                 Log.log("WriteString()", ex);

@@ -9,7 +9,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using jabber.protocol.client;
 using jabber.connection;
-using XMPPHelper;
 using System.Threading;
 
 namespace XMPPHelper
@@ -127,7 +126,7 @@ namespace XMPPHelper
                 bool running = true;
                 while (running)
                 {
-                    System.Threading.Thread.Sleep(1000);
+                    Thread.Sleep(1000);
                 }
 
                 client.Disconnect();
