@@ -1,4 +1,4 @@
-// BriveNo's jobs (shared/JOBS.md), each run as CL runs them: BriveNo.exe as a child process under
+// What BriveNo does for CL, each run as CL runs it: BriveNo.exe as a child process under
 // Mono, against Debian's prosody on 127.0.0.1, with this test playing CL's side of the pipes.
 using System;
 using System.Diagnostics;
@@ -227,11 +227,11 @@ namespace XMPPHelper.Tests
         }
     }
 
-    public class JobTests : IClassFixture<Prosody>
+    public class BriveNoTests : IClassFixture<Prosody>
     {
         readonly Prosody server;
 
-        public JobTests(Prosody server)
+        public BriveNoTests(Prosody server)
         {
             this.server = server;
         }
